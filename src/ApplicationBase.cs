@@ -62,9 +62,10 @@ namespace Nhttpd
                         byte[] buffer = Encoding.UTF8.GetBytes(output.ToString());
                         response.ContentLength64 = buffer.Length;
                         response.OutputStream.Write(buffer, 0, buffer.Length);
-                        response.OutputStream.Close();
                     }
                 }
+
+                response.OutputStream.Close();
             }
         }
     }

@@ -108,7 +108,7 @@ namespace Nhttpd
                 Console.WriteLine("[{0}] [{1}] from {2}", request.HttpMethod, request.Url, request.RemoteEndPoint);
             }
 
-            string path = _root + request.Url.AbsolutePath.Replace('/', '\\');
+            string path = _root + request.Url.AbsolutePath.Replace('/', Path.DirectorySeparatorChar);
             if (!IsUnderRoot(path))
             {
                 response.StatusCode = 400;
@@ -119,9 +119,9 @@ namespace Nhttpd
 
             if (ext == "")
             {
-                if (!path.EndsWith("\\"))
+                if (!path.EndsWith(Path.DirectorySeparatorChar.ToString()))
                 {
-                    path += "\\";
+                    path += Path.DirectorySeparatorChar;
                 }
 
                 foreach (string x in _Default)
@@ -138,7 +138,7 @@ namespace Nhttpd
             ext = Path.GetExtension(path).ToLower();
             if (ext == ".nsp")
             {
-                string nsp = Path.GetDirectoryName(path) + "\\";
+                string nsp = Path.GetDirectoryName(path) + Path.DirectorySeparatorChar;
                 ApplicationBase app = null;
 
                 lock (nsps)
@@ -200,10 +200,10 @@ namespace Nhttpd
         {
             try
             {
-                string root = Path.GetFullPath(_root + "\\");
-                if (!root.EndsWith("\\"))
+                string root = Path.GetFullPath(_root + Path.DirectorySeparatorChar);
+                if (!root.EndsWith(Path.DirectorySeparatorChar.ToString()))
                 {
-                    root += "\\";
+                    root += Path.DirectorySeparatorChar;
                 }
                 string full = Path.GetFullPath(path);
                 return full.StartsWith(root, StringComparison.OrdinalIgnoreCase);

@@ -1,0 +1,6 @@
+//ref System.dll
+//ref Nhttpd.exe
+
+partial class Application : Nhttpd.ApplicationBase
+{
+}
