@@ -45,9 +45,9 @@ namespace Nhttpd
 
                 string name = Path.GetFileNameWithoutExtension(path);
                 MethodInfo method = this.GetType().GetMethod(name, 
-                    BindingFlags.IgnoreCase | BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic);
+                    BindingFlags.IgnoreCase | BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic, null, System.Type.EmptyTypes, null);
 
-                if (method == null)
+                if (method == null || !File.Exists(Path.Combine(Path.GetDirectoryName(path), method.Name + ".nsp")))
                 {
                     response.StatusCode = 400;
                 }
@@ -55,7 +55,16 @@ namespace Nhttpd
                 {
                     output.Length = 0;
 
-                    method.Invoke(this, new object[0]);
+                    try
+                    {
+                        method.Invoke(this, new object[0]);
+                    }
+                    catch (TargetInvocationException e)
+                    {
+                        System.Console.WriteLine(e.InnerException);
+                        output.Length = 0;
+                        response.StatusCode = 500;
+                    }
 
                     if (output.Length > 0)
                     {

@@ -108,7 +108,7 @@ namespace Nhttpd
                 Console.WriteLine("[{0}] [{1}] from {2}", request.HttpMethod, request.Url, request.RemoteEndPoint);
             }
 
-            string path = _root + request.Url.AbsolutePath.Replace('/', Path.DirectorySeparatorChar);
+            string path = _root + Uri.UnescapeDataString(request.Url.AbsolutePath).Replace('/', Path.DirectorySeparatorChar);
             if (!IsUnderRoot(path))
             {
                 response.StatusCode = 400;
@@ -136,7 +136,7 @@ namespace Nhttpd
             }
 
             ext = Path.GetExtension(path).ToLower();
-            if (ext == ".nsp")
+            if (ext == ".nsp" && Directory.Exists(Path.GetDirectoryName(path)))
             {
                 string nsp = Path.GetDirectoryName(path) + Path.DirectorySeparatorChar;
                 ApplicationBase app = null;
@@ -169,9 +169,9 @@ namespace Nhttpd
             }
             else
             {
-                if (File.Exists(path))
+                if (File.Exists(path) && ext != ".cs")
                 {
-                    var fs = new FileStream(path, FileMode.Open);
+                    var fs = new FileStream(path, FileMode.Open, FileAccess.Read);
                     var buffer = new byte[fs.Length];
                     fs.Read(buffer, 0, buffer.Length);
                     fs.Close();
@@ -184,8 +184,15 @@ namespace Nhttpd
 
                     response.ContentLength64 = buffer.Length;
                     var output = response.OutputStream;
-                    output.Write(buffer, 0, buffer.Length);
-                    output.Close();
+                    try
+                    {
+                        output.Write(buffer, 0, buffer.Length);
+                        output.Close();
+                    }
+                    catch (IOException)
+                    {
+                        // the client went away before the file was sent
+                    }
                 }
                 else
                 {
@@ -255,6 +262,7 @@ namespace Nhttpd
                 if (str.Length > 0)
                 {
                     source.Append("output.Append(\"");
+                    str = str.Replace("\\", "\\\\");
                     str = str.Replace("\"", "\\\"");
                     str = str.Replace("\r", "\\r");
                     str = str.Replace("\n", "\\n");

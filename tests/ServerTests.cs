@@ -128,9 +128,21 @@ namespace Nhttpd.Tests
         [Fact]
         public void FileUnderRootAnswersItsBytesAndMimeType()
         {
-            Start(false, "css/site.css", "body { color: red; }");
+            ServicePointManager.DefaultConnectionLimit = 8;
+            Start(false, "css/site.css", "body { color: red; }", "my file.txt", "spaced", "big.txt", new string('x', 5000000));
 
             Assert.Equal((200, "text/css", "body { color: red; }"), Get("/css/site.css"));
+            Assert.Equal("spaced", Get("/my%20file.txt").body);
+
+            var cancelled = WebRequest.Create("http://127.0.0.1:" + port + "/big.txt");
+            cancelled.GetResponse().GetResponseStream().ReadByte();
+            cancelled.Abort();
+            var parallel = new System.Threading.Tasks.Task<WebResponse>[8];
+            for (int i = 0; i < parallel.Length; i++)
+            {
+                parallel[i] = WebRequest.Create("http://127.0.0.1:" + port + "/big.txt").GetResponseAsync();
+            }
+            Assert.All(parallel, t => Assert.Equal(5000000, t.Result.ContentLength));
         }
 
         [Fact]
@@ -149,6 +161,7 @@ namespace Nhttpd.Tests
 
             Assert.Equal(400, Get("/missing.txt").status);
             Assert.Equal(400, Get("/empty/").status);
+            Assert.Equal(400, Get("/nowhere/index.nsp").status);
         }
 
         [Fact]
@@ -156,11 +169,11 @@ namespace Nhttpd.Tests
         {
             Start(false,
                 "app/index.nsp", "Count: <% for (int i = 1; i <= 3; i++) { output.Append(i); } %> Hi <% output.Append(QueryString[\"name\"]); %>",
-                "app/other.nsp", "<p>\"other\"</p>",
+                "app/other.nsp", "<p>\"other\" C:\\new</p>",
                 "app/silent.nsp", "<% int n = 0; %>");
 
             Assert.Equal("Count:123HiAnn", Get("/app/index.nsp?name=Ann").body);
-            Assert.Equal("<p>\"other\"</p>", Get("/app/other.nsp").body);
+            Assert.Equal("<p>\"other\" C:\\new</p>", Get("/app/other.nsp").body);
             var silent = Get("/app/silent.nsp");
             Assert.Equal((200, ""), (silent.status, silent.body));
         }
@@ -171,19 +184,26 @@ namespace Nhttpd.Tests
             Start(false,
                 "own/Application.cs", "//ref System.dll\n//ref System.Xml.dll\n//ref Nhttpd.exe\n\n"
                     + "partial class Application : Nhttpd.ApplicationBase\n{\n"
-                    + "    string Title() { var x = new System.Xml.XmlDocument(); x.LoadXml(\"<t>own</t>\"); return x.DocumentElement.InnerText; }\n}\n",
+                    + "    string Title() { var x = new System.Xml.XmlDocument(); x.LoadXml(\"<t>own</t>\"); return x.DocumentElement.InnerText; }\n"
+                    + "    string Title(int n) { return null; }\n}\n",
                 "own/index.nsp", "<% output.Append(Title()); %>");
 
             Assert.Equal("own", Get("/own/index.nsp").body);
+            Assert.Equal(400, Get("/own/title.nsp").status);
+            Assert.Equal(400, Get("/own/source.cs").status);
+            Assert.Equal(400, Get("/own/Application.cs").status);
         }
 
         [Fact]
-        public void PageThatFailsToCompileAnswers500AndNoMethodAnswers400()
+        public void PageThatFailsToCompileOrThrowsAnswers500AndNoPageAnswers400()
         {
-            Start(false, "bad/index.nsp", "<% NoSuchCall(); %>", "good/index.nsp", "good");
+            Start(false, "bad/index.nsp", "<% NoSuchCall(); %>", "good/index.nsp", "good", "good/throws.nsp", "lost<% throw new System.Exception(); %>");
 
             Assert.Equal(500, Get("/bad/index.nsp").status);
+            var thrown = Get("/good/throws.nsp");
+            Assert.Equal((500, ""), (thrown.status, thrown.body));
             Assert.Equal(400, Get("/good/none.nsp").status);
+            Assert.Equal(400, Get("/good/httpprocess.nsp").status);
             Assert.Contains("CS0103", Stop());
         }
 
