@@ -338,7 +338,7 @@ namespace Nhttpd
             }
 
             //write .cs file
-            string file = Path.ChangeExtension(path + "source.cs", "cs");
+            string file = path + "source.cs";
             StreamWriter writer = new StreamWriter(file);
             writer.Write(source.ToString());
             writer.Close();
