@@ -331,8 +331,8 @@ namespace Nhttpd
             sr.Close();
 
             //compile NSP
-            string[] nsps = Directory.GetFiles(path, "*.nsp", SearchOption.TopDirectoryOnly);
-            foreach (string nsp_file in nsps)
+            string[] nsp_files = Directory.GetFiles(path, "*.nsp", SearchOption.TopDirectoryOnly);
+            foreach (string nsp_file in nsp_files)
             {
                 ParseNSP(nsp_file, source);
             }
